@@ -731,8 +731,8 @@ namespace WebEcs
 						break;
 					}
 
-					// sPostUploadFile keeps only the last file set. Later success messages print
-					// that one name for every file.
+					// sPostUploadFile keeps only the last file set. The success messages name each
+					// file from the directory listing instead.
 					sPostUploadFile = uploadFile.FullName;
 
 					main.WriteActivityFile("Attempting to upload file '" + sPostUploadFile + "'");
@@ -751,7 +751,7 @@ namespace WebEcs
 
                 // The worker waits 2000 ms and then clicks UploadClaims, which submits the form
                 // from this thread.
-                this.tAutoUploadEcsClaims.Start();
+                this.tAutoUploadEcsClaims.Start(main);
 
 				return true;
 			}
@@ -804,8 +804,8 @@ namespace WebEcs
 							break;
 						}
 
-						main.WriteActivityFile("File '" + sPostUploadFile + "' was successfully uploaded");
-						main.WriteCaptureFile("File '" + sPostUploadFile + "' was successfully uploaded", 0);
+						main.WriteActivityFile("File '" + uploadFile.FullName + "' was successfully uploaded");
+						main.WriteCaptureFile("File '" + uploadFile.FullName + "' was successfully uploaded", 0);
 
 						main.iViewerFilesUploaded++;
 
