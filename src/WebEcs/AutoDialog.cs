@@ -12,7 +12,7 @@ namespace WebEcs
     /// </summary>
     public class AutoDialog
     {
-        const int WAIT_SECONDS = 10;
+        const int WAIT_SECONDS = 5;
 
         private WebEcsBase main;
         private IeDriver ieDriver;
