@@ -6,7 +6,7 @@ set -u
 cd "$(dirname "$0")"
 here=$(pwd)
 for project in src/MedicaidNj stubs/MonoWebKit stubs/NjmmisPortal; do
-  [ -n "${NOBUILD:-}" ] || dotnet build "$project" -nologo -v q || exit 1
+  dotnet build "$project" -nologo -v q || exit 1
 done
 
 rm -rf run && mkdir -p run

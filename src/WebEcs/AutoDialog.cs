@@ -44,7 +44,7 @@ namespace WebEcs
         /* Finds the open form with the title; a form opened or closed meanwhile means try again
          * 
          */
-        public Form FindWindow(string sWindowTitle)
+        private Form FindWindow(string sWindowTitle)
         {
             try
             {
@@ -60,7 +60,7 @@ namespace WebEcs
             return null;
         }
 
-        public bool PressButton(Form fWindow, string sButtonText)
+        private bool PressButton(Form fWindow, string sButtonText)
         {
             return OnWindowThread(fWindow, delegate
             {
@@ -74,7 +74,7 @@ namespace WebEcs
             });
         }
 
-        public bool SetTextBox(Form fWindow, string sText)
+        private bool SetTextBox(Form fWindow, string sText)
         {
             return OnWindowThread(fWindow, delegate
             {

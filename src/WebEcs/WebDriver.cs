@@ -27,7 +27,7 @@ namespace WebEcs
             return webBrowser;
         }
 
-        /* Keeps the agent's capture writer; it is shared, so writes lock on it
+        /* Keeps the agent's capture writer
          * 
          */
         public void InitializeCaptureLog(XmlTextWriter xtwCaptureIn)
@@ -37,19 +37,8 @@ namespace WebEcs
 
         private void WriteCapture(string sText)
         {
-            if (xtwCapture == null)
-                return;
-
-            lock (xtwCapture)
-            {
-                if (xtwCapture.WriteState == WriteState.Closed)
-                    return;
-                xtwCapture.WriteStartElement("WebDriver");
-                xtwCapture.WriteAttributeString("Time", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff"));
-                xtwCapture.WriteString(sText);
-                xtwCapture.WriteEndElement();
-                xtwCapture.Flush();
-            }
+            if (xtwCapture != null)
+                WebEcsBase.WriteCaptureElement(xtwCapture, "WebDriver", sText);
         }
 
         /* Navigation
@@ -74,7 +63,7 @@ namespace WebEcs
 
         public string GetLocationName()
         {
-            return webBrowser.DocumentTitle;
+            return (webBrowser.Document == null) ? "" : webBrowser.Document.Title;
         }
 
         /* Page text

@@ -236,15 +236,23 @@ namespace WebEcs
                 XmlCaptureWriter.WriteStartElement("Capture");
             }
 
-            lock (XmlCaptureWriter)
+            WriteCaptureElement(XmlCaptureWriter, "Entry", sText);
+        }
+
+        /* The capture writer is shared with WebDriver and the worker threads, so writes lock on it
+         * 
+         */
+        internal static void WriteCaptureElement(XmlTextWriter xtwCapture, string sElement, string sText)
+        {
+            lock (xtwCapture)
             {
-                if (XmlCaptureWriter.WriteState == WriteState.Closed)
+                if (xtwCapture.WriteState == WriteState.Closed)
                     return;
-                XmlCaptureWriter.WriteStartElement("Entry");
-                XmlCaptureWriter.WriteAttributeString("Time", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff"));
-                XmlCaptureWriter.WriteString(sText);
-                XmlCaptureWriter.WriteEndElement();
-                XmlCaptureWriter.Flush();
+                xtwCapture.WriteStartElement(sElement);
+                xtwCapture.WriteAttributeString("Time", DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff"));
+                xtwCapture.WriteString(sText);
+                xtwCapture.WriteEndElement();
+                xtwCapture.Flush();
             }
         }
 

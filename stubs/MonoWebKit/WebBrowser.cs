@@ -230,7 +230,7 @@ namespace Mono.WebKit
         public void Go(int index) { throw new NotSupportedException(); }
         public void Go(int index, bool relative) { throw new NotSupportedException(); }
         public void Home() { throw new NotSupportedException(); }
-        public void Reload() { Request(lsHistory[lsHistory.Count - 1], null, null, false); }
+        public void Reload() { if (lsHistory.Count > 0) Request(lsHistory[lsHistory.Count - 1], null, null, false); }
         public void Reload(ReloadOption option) { Reload(); }
         public void Stop() { Interlocked.Increment(ref iLoad); }
     }
