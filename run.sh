@@ -12,7 +12,8 @@ done
 rm -rf run && mkdir -p run
 cp -r stubs/sample/portal run/portal
 cp -r stubs/sample/agent run/agent
-port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+port=$(shuf -i 20000-60000 -n 1)
+while (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do port=$(shuf -i 20000-60000 -n 1); done
 # The agent reads its script file from a Windows path, which under Mono is a file of that name
 # in the working folder.
 sed -e "s|@PORT@|$port|g" -e "s|@AGENT@|$here/run/agent|g" stubs/sample/agent/MedicaidNjScript.ccs \
@@ -25,7 +26,7 @@ fi
 mono stubs/NjmmisPortal/bin/Debug/net48/NjmmisPortal.exe "$port" run/portal > run/portal.log 2>&1 &
 portal=$!
 trap 'kill $portal 2>/dev/null' EXIT
-sleep 1
+for i in $(seq 50); do [ -s run/portal.log ] && break; sleep 0.2; done
 
 display=()
 [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)
@@ -35,5 +36,5 @@ display=()
 for file in run/agent/WebEcsActivity.txt run/agent/WebEcsError.txt run/agent/WebEcsStatus.txt run/portal.log; do
   [ -f "$file" ] && { echo "== $file"; cat "$file"; }
 done
-echo "== downloaded: $(ls run/agent/Download)"
+echo "== downloaded: $(ls run/agent/Download | tr '\n' ' ')"
 echo "== uploaded: $(cd run/portal && find uploads -type f 2>/dev/null | tr '\n' ' ')"
