@@ -182,7 +182,7 @@ namespace WebEcs
                     Form fWindow = ad.FindWindow(main.sFileUploadTitle);
                     if (fWindow != null && ad.SetTextBox(fWindow, sFile))
                         bFileChosen = ad.PressButton(fWindow, "Open");
-                    else
+                    if (!bFileChosen)
                         Thread.Sleep(250);
                 }
             }
