@@ -145,21 +145,23 @@ namespace WebEcs
         {
             if (File.Exists(MEDICAID_NJ_SCRIPT_FILE))
             {
-                XmlTextReader xtrReader = new XmlTextReader(MEDICAID_NJ_SCRIPT_FILE);
-                // With no resolver, external entities and DTD references in the script are not
-                // fetched.
-                xtrReader.XmlResolver = null;
-                // The first Read moves past the leading node, usually the XML declaration, before
-                // the element scan starts.
-                xtrReader.Read();
-                while (xtrReader.Read())
+                using (XmlTextReader xtrReader = new XmlTextReader(MEDICAID_NJ_SCRIPT_FILE))
                 {
-                    // Only start tags are passed on. Text and end tags are skipped by the loop.
-                    if (xtrReader.IsStartElement())
+                    // With no resolver, external entities and DTD references in the script are not
+                    // fetched.
+                    xtrReader.XmlResolver = null;
+                    // The first Read moves past the leading node, usually the XML declaration, before
+                    // the element scan starts.
+                    xtrReader.Read();
+                    while (xtrReader.Read())
                     {
-                        // Nested elements are reached one by one, so settings may sit at any depth
-                        // under the root.
-                        ProcessXmlElement(xtrReader);
+                        // Only start tags are passed on. Text and end tags are skipped by the loop.
+                        if (xtrReader.IsStartElement())
+                        {
+                            // Nested elements are reached one by one, so settings may sit at any depth
+                            // under the root.
+                            ProcessXmlElement(xtrReader);
+                        }
                     }
                 }
             }

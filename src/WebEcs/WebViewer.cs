@@ -155,7 +155,7 @@ namespace WebEcs
                 webBrowser.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(webBrowser_DocumentCompleted_LoginPage);
 
 				// The message checks run in order: password change first, then expiry, then the
-				// transmit mode. Only the first match runs.
+				// transmit mode. Only the first match runs, and with no mode set the session logs out.
 				if (main.webDriver.CheckPageForMessage(main.webScript.sPasswordChangeMessage) == true)
 				{
 					main.WriteActivityFile("Password change requested");
@@ -188,6 +188,10 @@ namespace WebEcs
 				{
 					this.NavigateToDownloadPage();
                     webBrowser.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(webBrowser_DocumentCompleted_DownloadPage);
+				}
+				else
+				{
+					LogOutFromWebsite();
 				}
 			}
 			else
@@ -324,10 +328,13 @@ namespace WebEcs
 			{
                 webBrowser.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(webBrowser_DocumentCompleted_RecentUploadsPage);
 
-				// GetEcsReportFileList may log out and dispose the form when the list is empty.
-				// DownloadEcsReportFiles still runs after it.
+				// GetEcsReportFileList logs out and disposes the form when the list is empty, and then
+				// no download worker is started.
 				this.GetEcsReportFileList();
-				this.DownloadEcsReportFiles();
+				if (this.IsDisposed == false)
+				{
+					this.DownloadEcsReportFiles();
+				}
 			}
 		}
 
@@ -341,7 +348,10 @@ namespace WebEcs
                 webBrowser.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(webBrowser_DocumentCompleted_DownloadPage);
 
 				this.GetRemittanceFileList();
-				this.DownloadRemittanceFiles();
+				if (this.IsDisposed == false)
+				{
+					this.DownloadRemittanceFiles();
+				}
 			}
 		}
 
