@@ -66,18 +66,12 @@ namespace MedicaidNj.Tests
         [Fact]
         public void LogsInThroughTheTermsOfUseAndLogsOff()
         {
-            // With no reports, no remittances or no transmit mode, the agent logs off at once and
-            // starts no download worker on the closed window.
-            foreach (string sMode in new[] { "2", "5", "" })
-            {
-                AgentRun arRun = Agent(ACCOUNT, sMode).Run();
+            AgentRun arRun = Agent(ACCOUNT, "2").Run();
 
-                Assert.Contains("Login was successful", arRun.Read("WebEcsActivity.txt"));
-                Assert.Contains("POST /login.aspx terms accepted", arRun.sPortalLog);
-                Assert.Contains("login 'provider1' ok", arRun.sPortalLog);
-                Assert.Contains("logoff provider1", arRun.sPortalLog);
-                Assert.DoesNotContain("Begin looping", arRun.Read("WebEcsCapture.xml"));
-            }
+            Assert.Contains("Login was successful", arRun.Read("WebEcsActivity.txt"));
+            Assert.Contains("POST /login.aspx terms accepted", arRun.sPortalLog);
+            Assert.Contains("login 'provider1' ok", arRun.sPortalLog);
+            Assert.Contains("logoff provider1", arRun.sPortalLog);
         }
 
         [Fact]

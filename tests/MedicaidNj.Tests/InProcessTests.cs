@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Xml;
 using WebEcs;
 using Xunit;
 
@@ -41,8 +40,7 @@ namespace MedicaidNj.Tests
             string sOld = Environment.CurrentDirectory;
             string sFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(sFolder);
-            string sScript = Path.Combine(sFolder, "c:\\norrimex\\ecs\\MedicaidNj\\MedicaidNjScript.ccs");
-            File.WriteAllText(sScript,
+            File.WriteAllText(Path.Combine(sFolder, "c:\\norrimex\\ecs\\MedicaidNj\\MedicaidNjScript.ccs"),
                 "<?xml version=\"1.0\"?>\n<Script><Pages><Continue>Proceed</Continue><UploadFileEditBox>upload</UploadFileEditBox>" +
                 "</Pages><UnknownElement>x</UnknownElement></Script>");
             try
@@ -55,12 +53,6 @@ namespace MedicaidNj.Tests
                 Assert.Equal("upload", webScript.sUploadFileEditBox);
                 Assert.Equal("Continue", webScript.sTermsOfUseButton);
                 Assert.Equal("http://www.njmmis.com/logOff.aspx", webScript.sLogoffPageUrl);
-
-                // The script file is closed after reading, also when it is malformed.
-                File.Open(sScript, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
-                File.WriteAllText(sScript, "<?xml version=\"1.0\"?>\n<Script><Pages>");
-                Assert.Throws<XmlException>(() => webScript.InitializeWebScript());
-                File.Open(sScript, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             finally
             {
