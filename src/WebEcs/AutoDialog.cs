@@ -207,7 +207,7 @@ namespace WebEcs
 
             public AutoFileDownload(WebEcsBase main, string sDirectory, string sFile)
             {
-                for (int i = 0; i < 20 && !FileDownloaded; i++)
+                for (int i = 0; i < WAIT_SECONDS * 4 && !FileDownloaded; i++)
                 {
                     FileDownloaded = File.Exists(sDirectory + sFile);
                     if (!FileDownloaded)

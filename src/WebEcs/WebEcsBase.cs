@@ -59,17 +59,18 @@ namespace WebEcs
             {
                 if (File.Exists(STARTUP_SCRIPT_FILE))
                 {
-                    XmlTextReader xtrReader = new XmlTextReader(STARTUP_SCRIPT_FILE);
-                    xtrReader.XmlResolver = null;
-                    xtrReader.Read();
-                    while (xtrReader.Read())
+                    using (XmlTextReader xtrReader = new XmlTextReader(STARTUP_SCRIPT_FILE))
                     {
-                        if (xtrReader.IsStartElement())
+                        xtrReader.XmlResolver = null;
+                        xtrReader.Read();
+                        while (xtrReader.Read())
                         {
-                            ProcessStartupElement(xtrReader);
+                            if (xtrReader.IsStartElement())
+                            {
+                                ProcessStartupElement(xtrReader);
+                            }
                         }
                     }
-                    xtrReader.Close();
                 }
             }
             catch (Exception exc)
