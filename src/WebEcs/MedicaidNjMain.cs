@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Windows.Forms;
-using WebEcs;
 
 namespace WebEcs
 {
@@ -34,7 +33,7 @@ namespace WebEcs
             Application.SetCompatibleTextRenderingDefault(false);
             // All the work happens inside the constructor. Main returns only after the viewer
             // closes and the agent quits.
-            MedicaidNjMain medicaidNjMain = new MedicaidNjMain();
+            new MedicaidNjMain();
         }
         
         public Hashtable htViewerFileList = new Hashtable();
