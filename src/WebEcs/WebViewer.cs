@@ -1075,7 +1075,6 @@ namespace WebEcs
 			foreach (DictionaryEntry deRemit in main.htViewerFileList)
 			{
 				string sDownloadFile = deRemit.Key.ToString();
-				string sViewerFileLink = deRemit.Value.ToString();
 
 				main.sViewerFileName = sDownloadFile;
 
