@@ -748,7 +748,7 @@ namespace WebEcs
 					main.WriteCaptureFile("Attempting to upload file '" + sPostUploadFile + "'", 0);
 
 					// The AutoFileUpload helper is created before the edit box is clicked, so it
-					// is ready when the file dialog opens. It then waits up to 30.
+					// is ready when the file dialog opens. It then waits up to 30 seconds.
 					AutoDialog.AutoFileUpload af = new AutoDialog.AutoFileUpload(main, main.ieDriver, sPostUploadFile);
 
 					main.WriteCaptureFile("Setting edit box '" + main.webScript.sUploadFileEditBox + 
